@@ -388,7 +388,9 @@ namespace BigWalkFlyCam
 
             // Order matters: the cursor is saved before it is locked so exit can restore it,
             // _freeCamOn is already true so SyncBlock freezes the character, and ApplyPose writes
-            // the start pose at once.
+            // the start pose at once. The character is resolved first when none is bound yet, so
+            // its pose is saved and the freeze has something to act on.
+            if (!PlayerResolver.Valid) PlayerResolver.Resolve();
             SavePlayerPose();
             SaveCursor();
             SyncBlock();
@@ -1232,6 +1234,9 @@ namespace BigWalkFlyCam
                 _resolveTimer -= Time.unscaledDeltaTime;
                 if (_resolveTimer > 0f) return;
                 _resolveTimer = 2f;
+                // The lost character's block is given back first, as the reload path in Tick does,
+                // so ApplyMovementBlock below freezes the new one.
+                ReleaseMovementBlock();
                 if (!PlayerResolver.Resolve())
                 {
                     ExitFly();
