@@ -96,6 +96,9 @@ namespace BigWalkFlyCam
             catch (Exception e) { Plugin.LogSource?.LogWarning("找新 Input 类型失败: " + e.GetType().Name); }
         }
 
+        /// <summary>Mouse.current's button properties for Mouse0..Mouse4.</summary>
+        static readonly string[] MouseButtons = { "leftButton", "rightButton", "middleButton", "backButton", "forwardButton" };
+
         /// <summary>Mouse0..Mouse4 are mouse buttons; every other KeyCode is a Keyboard key.</summary>
         static bool ReadButton(KeyCode key, string state)
         {
@@ -104,10 +107,9 @@ namespace BigWalkFlyCam
                 object control;
                 if (key >= KeyCode.Mouse0 && key <= KeyCode.Mouse4)
                 {
-                    string[] buttons = { "leftButton", "rightButton", "middleButton", "backButton", "forwardButton" };
                     object mouse = _mouseCurrent?.GetValue(null);
                     if (mouse == null) return false;
-                    control = mouse.GetType().GetProperty(buttons[key - KeyCode.Mouse0]).GetValue(mouse);
+                    control = mouse.GetType().GetProperty(MouseButtons[key - KeyCode.Mouse0]).GetValue(mouse);
                 }
                 else
                 {
