@@ -39,8 +39,11 @@ namespace BigWalkFlyCam
                 if (_legacyOk == null)
                 {
                     try { Input.GetKey(KeyCode.Space); _legacyOk = true; }
-                    catch (Exception) { _legacyOk = false; }
-                    if (_legacyOk == false) FindInputSystem();
+                    catch (Exception)
+                    {
+                        _legacyOk = false;
+                        FindInputSystem();
+                    }
                 }
                 return _legacyOk.Value;
             }

@@ -21,13 +21,11 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
 
         public BepInPlugin(string guid, string name, string version)
         {
             GUID = guid;
             Name = name;
-            Version = version;
         }
     }
 
@@ -159,7 +157,7 @@ namespace BepInEx.Configuration
             Key = key;
             DefaultValue = defaultValue;
             Description = description;
-            _value = Accept(defaultValue);
+            _value = defaultValue;
         }
 
         public T DefaultValue { get; }
