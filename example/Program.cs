@@ -107,10 +107,10 @@ static class Program
         string models = string.Join(" ", Enumerable.Range(0, ct.childCount).Select(i => ct.GetChild(i))
             .Select(t => t.gameObject.name + "=" + (t.GetComponent<Renderer>().enabled ? "on" : "off")));
         return string.Format(CultureInfo.InvariantCulture,
-            "frame {0} cam {1} pitch {2:F1} yaw {3:F1} fov {4:F1} physical {5} | player {6} | cursor {7} visible {8} | cc {9} rb kinematic {10} gravity {11} velocity {12} | {13}",
+            "frame {0} cam {1} pitch {2:F1} yaw {3:F1} fov {4:F1} drawn {14:F1} physical {5} | player {6} | cursor {7} visible {8} | cc {9} rb kinematic {10} gravity {11} velocity {12} | {13}",
             Time.frameCount, V(ct.position), pitch, ct.eulerAngles.y, cam.fieldOfView, cam.usePhysicalProperties,
             V(_player.transform.position), Cursor.lockState, Cursor.visible,
             _player.GetComponent<CharacterController>().enabled ? "on" : "off", rb.isKinematic, rb.useGravity,
-            V(rb.velocity), models);
+            V(rb.velocity), models, 2f * MathF.Atan(1f / cam.projectionMatrix.m11) * Mathf.Rad2Deg);
     }
 }

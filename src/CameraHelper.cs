@@ -1,8 +1,7 @@
 /*
- * Chooses the camera in priority order and records its position whenever it is picked from the
- * captured or Camera.main source. This lets PlayerResolver still measure distances when no camera
- * currently passes the checks. A source-change log is written only when the chosen source differs
- * from the last one.
+ * Chooses the camera in priority order and records its position whenever it is picked, from any
+ * source. This lets PlayerResolver still measure distances when no camera currently passes the
+ * checks. A source-change log is written only when the chosen source differs from the last one.
  */
 using UnityEngine;
 
@@ -50,9 +49,12 @@ namespace BigWalkFlyCam
                 Note("渲染捕获");
                 return Captured;
             }
-            // A cached camera is returned without calling Remember, so LastCameraPosition keeps
-            // the position from when that camera was last picked through another branch.
-            if (Good(_cached)) return _cached;
+            // A cached camera is remembered too, so LastCameraPosition follows it as it moves.
+            if (Good(_cached))
+            {
+                Remember(_cached);
+                return _cached;
+            }
 
             Camera main = null;
             try { main = Camera.main; } catch { }

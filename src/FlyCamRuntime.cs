@@ -111,6 +111,11 @@ namespace BigWalkFlyCam
         static bool _fpPhysSaved;    // usePhysicalProperties 原值是不是被我关过
         static bool _fpPhysWasOn;
         /// <summary>
+        /// Other cameras BeforeRender wrote the zoom to, each with the fov it had before the first
+        /// write; ResetZoomProjection gives it back.
+        /// </summary>
+        static readonly Dictionary<Camera, float> _fpOtherFovs = new Dictionary<Camera, float>();
+        /// <summary>
         /// Raw config text last parsed into _zoomKey; CacheKeys parses again only when the config
         /// text differs from it.
         /// </summary>
@@ -377,6 +382,16 @@ namespace BigWalkFlyCam
                 _camPoseSaved = true;
             }
             catch { }
+            // A first-person zoom still held or easing back ends here: the game's fov is the one it
+            // started from, and the physical properties and projection it took over are given back.
+            if (_fpZoomOn || _fpReturning)
+            {
+                _savedFov = _fpZoomBaseFov;
+                try { if (_fpPhysSaved && _fpPhysWasOn && _fpCam != null) _fpCam.usePhysicalProperties = true; }
+                catch { }
+                _fpPhysSaved = false;
+                ResetZoomProjection();
+            }
 
             // Both zoom flags reset so free camera starts unzoomed at the game's fov, or 60 if
             // that read failed.
@@ -588,6 +603,7 @@ namespace BigWalkFlyCam
                     }
                     catch { }
                     _fpPhysSaved = false;
+                    ResetZoomProjection();
                     Plugin.LogSource.LogInfo("第一人称缩放: 已回到原视野 " + _fpZoomBaseFov.ToString("F0"));
                 }
                 return;
@@ -885,12 +901,39 @@ namespace BigWalkFlyCam
             if (_fpZoomOn || _fpReturning)
             {
                 // Writes the zoom to the remembered camera and also to the camera being rendered,
-                // if that is a different one.
+                // if that is a different one, keeping that camera's own fov from before the first
+                // write.
                 Camera c = _fpCam != null ? _fpCam : CameraHelper.GameCamera();
                 ApplyFov(c);
                 // 渲染回调传进来的那台不是同一台时也写一遍
-                if (cam != c) ApplyFov(cam);
+                if (cam != c)
+                {
+                    if (!_fpOtherFovs.ContainsKey(cam))
+                    {
+                        try { _fpOtherFovs[cam] = cam.fieldOfView; } catch { }
+                    }
+                    ApplyFov(cam);
+                }
             }
+        }
+
+        /// <summary>
+        /// Ends what ApplyFov set: the zoomed camera builds its projection from its fov again, and
+        /// every other camera written to gets its own fov and projection back.
+        /// </summary>
+        static void ResetZoomProjection()
+        {
+            try { if (_fpCam != null) _fpCam.ResetProjectionMatrix(); } catch { }
+            foreach (KeyValuePair<Camera, float> other in _fpOtherFovs)
+            {
+                try
+                {
+                    other.Key.fieldOfView = other.Value;
+                    other.Key.ResetProjectionMatrix();
+                }
+                catch { }
+            }
+            _fpOtherFovs.Clear();
         }
 
         static void ApplyFov(Camera c)

@@ -1,9 +1,9 @@
 /*
  * Joins the runtime to the game. Install puts in three parts, each tried on its own and logged:
  * a MonoBehaviour whose Update calls FlyCamRuntime.Tick, a Camera.onPreRender hook that records
- * the camera about to draw, ticks (the frame guard keeps Tick to once a frame) and calls
- * BeforeRender, and a Harmony postfix on CharacterController.Move that hands the controller the
- * game moves to PlayerResolver as a candidate for the local character.
+ * the first camera drawing to the screen each frame, ticks (the frame guard keeps Tick to once a
+ * frame) and calls BeforeRender, and a Harmony postfix on CharacterController.Move that hands the
+ * controller the game moves to PlayerResolver as a candidate for the local character.
  */
 using System;
 using BepInEx.Unity.IL2CPP;
@@ -49,10 +49,24 @@ namespace BigWalkFlyCam
             return update || render;
         }
 
-        /// <summary>Runs for every camera about to draw: it is the camera the player sees through.</summary>
+        /// <summary>Frame in which the camera the player sees through was last recorded.</summary>
+        static int _capturedFrame = -1;
+
+        /// <summary>
+        /// Runs for every camera about to draw. The first one each frame that draws to the screen is
+        /// the camera the player sees through; overlays drawn after it are not.
+        /// </summary>
         static void OnPreRender(Camera cam)
         {
-            CameraHelper.Captured = cam;
+            try
+            {
+                if (cam.targetTexture == null && _capturedFrame != Time.frameCount)
+                {
+                    _capturedFrame = Time.frameCount;
+                    CameraHelper.Captured = cam;
+                }
+            }
+            catch { }
             FlyCamRuntime.Tick();
             FlyCamRuntime.BeforeRender(cam);
         }

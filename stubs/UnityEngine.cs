@@ -371,7 +371,14 @@ namespace UnityEngine
         public float aspect { get; set; } = 16f / 9f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public Matrix4x4 projectionMatrix { get; set; }
+        Matrix4x4? _projection;
+        /// <summary>Built from the fov, aspect and clip planes until a script sets one; ResetProjectionMatrix goes back.</summary>
+        public Matrix4x4 projectionMatrix
+        {
+            get => _projection ?? Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
+            set => _projection = value;
+        }
+        public void ResetProjectionMatrix() => _projection = null;
         public RenderTexture targetTexture { get; set; }
     }
 

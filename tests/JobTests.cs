@@ -98,14 +98,29 @@ namespace FlyCam.Tests
         public void First_person_zoom_eases_in_and_back_and_writes_the_projection()
         {
             Start();
+            Camera overlay = new GameObject("Overlay").AddComponent<Camera>(); // drawn over the game's view
+            overlay.fieldOfView = 40f;
+            static float M11(float fov) => 1f / MathF.Tan(fov * 0.5f * Mathf.Deg2Rad);
             Frames(120, KeyCode.C);
             float target = 2f * MathF.Atan(MathF.Tan(30f * Mathf.Deg2Rad) / 8f) * Mathf.Rad2Deg;
             Near(target, Cam.fieldOfView, 0.3f);
             Assert.False(Cam.usePhysicalProperties);
-            Near(1f / MathF.Tan(Cam.fieldOfView * 0.5f * Mathf.Deg2Rad), Cam.projectionMatrix.m11);
+            Near(M11(Cam.fieldOfView), Cam.projectionMatrix.m11);
 
             Frames(120);
             Assert.Equal(60f, Cam.fieldOfView);
+            Assert.True(Cam.usePhysicalProperties);
+            Cam.fieldOfView = 50f; // the projection follows the game's fov again
+            Near(M11(50f), Cam.projectionMatrix.m11);
+            Assert.Equal(40f, overlay.fieldOfView);
+            Near(M11(40f), overlay.projectionMatrix.m11);
+
+            // Free camera entered mid-zoom starts at, and gives back, the fov the zoom started from.
+            Frames(60, KeyCode.C);
+            Press(KeyCode.F);
+            Near(M11(50f), Cam.projectionMatrix.m11);
+            Press(KeyCode.F);
+            Assert.Equal(50f, Cam.fieldOfView);
             Assert.True(Cam.usePhysicalProperties);
         }
 

@@ -84,7 +84,9 @@ namespace FlyCam.Tests
             CameraHelper.Captured = other;
             Assert.Same(other, CameraHelper.GameCamera());
             CameraHelper.Captured = null;
+            other.transform.position = new Vector3(5f, 0f, 0f); // the cached camera moves on
             Assert.Same(other, CameraHelper.GameCamera());
+            Near(other.transform.position, CameraHelper.LastCameraPosition);
             other.enabled = false;
             Assert.Same(main, CameraHelper.GameCamera());
 
