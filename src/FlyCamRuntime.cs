@@ -1318,11 +1318,11 @@ namespace BigWalkFlyCam
             try
             {
                 // unscaledDeltaTime：游戏暂停（时间静止）也能照常飞。
-                Transform cPt = PlayerResolver.Transform;
-                Vector3 nextPos = cPt.position + delta;
+                Transform pt = PlayerResolver.Transform;
+                Vector3 nextPos = pt.position + delta;
                 // The transform and rigidbody are given the same position and the velocity is
                 // cleared, so the body does not pull the character back or carry it on.
-                cPt.position = nextPos;
+                pt.position = nextPos;
 
                 // 刚体也跟上同一个位置，并清掉速度
                 Rigidbody rb = PlayerResolver.Body;
